@@ -18,55 +18,6 @@ using System.Reflection;
 
 namespace ASCOM.PyxisUniversal
 {
-    /// <summary>
-    /// A list of key/value pairs with linear-time lookup. Duplicate keys are allowed, and lookup
-    /// and removal act on the first match. Keys are compared with Equals, so a null key throws.
-    /// </summary>
-    class KeyedList<TKey, TValue> : List<KeyValuePair<TKey, TValue>>
-    {
-        internal TValue GetValue(TKey Key)
-        {
-            foreach (KeyValuePair<TKey, TValue> keyValue in this)
-            {
-                if (keyValue.Key.Equals(Key))
-                {
-                    return keyValue.Value;
-                }
-            }
-            // A missing key throws instead of returning a default, so callers check ContainsKey
-            // first.
-            throw new Exception("Key not found");
-        }
-        internal void RemoveValue(TKey Key)
-        {
-            foreach (KeyValuePair<TKey, TValue> keyValue in this)
-            {
-
-                if (keyValue.Key.Equals(Key))
-                {
-                    // Return right after Remove, because continuing the foreach over a changed
-                    // list would throw.
-                    this.Remove(keyValue);
-                    return;
-                }
-            }
-            throw new Exception("Key not found");
-        }
-
-        internal bool ContainsKey(TKey Key)
-        {
-
-            foreach (KeyValuePair<TKey, TValue> keyvalue in this)
-            {
-                if (keyvalue.Key.Equals(Key))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-    }
-
     [Guid("11122d3b-5e34-4fca-833e-c805d991eed7")]
     [ClassInterface(ClassInterfaceType.None)]
     public class Rotator : IRotatorV2
@@ -455,9 +406,9 @@ namespace ASCOM.PyxisUniversal
                 case "Home":
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
-                // This case does not remove the pending id.
                 case "IsHoming":
                     isHoming = (bool)((object[])messageObj.Command.Payload)[0];
+                    pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "Connected":
                     connectedState = (bool)((object[])messageObj.Command.Payload)[0];
@@ -531,9 +482,7 @@ namespace ASCOM.PyxisUniversal
                 case "IsHoming":
                     if (!Connected)
                         throw new NotConnectedException("Operation cannot be completed. Device is not connected.");
-                    // The "IsHoming" action sends "Name", not "IsHoming". It returns whatever
-                    // isHoming last held.
-                    transactionId = SendCommand("Name", null);
+                    transactionId = SendCommand("IsHoming", null);
                     try
                     {
                         timerLock(transactionId);

@@ -25,6 +25,7 @@ namespace PyxisInterface
             this.ConnectionMethodBox = new System.Windows.Forms.ComboBox();
             this.TestConnection = new System.Windows.Forms.Button();
             this.cancelBtn = new System.Windows.Forms.Button();
+            this.SetupBtn = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
             // btnOk
@@ -104,6 +105,17 @@ namespace PyxisInterface
             this.TestConnection.UseVisualStyleBackColor = true;
             this.TestConnection.Click += new System.EventHandler(this.TestConnection_Click);
             // 
+            // SetupBtn
+            // 
+            this.SetupBtn.Enabled = false;
+            this.SetupBtn.Location = new System.Drawing.Point(15, 99);
+            this.SetupBtn.Name = "SetupBtn";
+            this.SetupBtn.Size = new System.Drawing.Size(68, 33);
+            this.SetupBtn.TabIndex = 8;
+            this.SetupBtn.Text = "Setup";
+            this.SetupBtn.UseVisualStyleBackColor = true;
+            this.SetupBtn.Click += new System.EventHandler(this.SetupDialog_Click);
+            // 
             // cancelBtn
             // 
             this.cancelBtn.Enabled = false;
@@ -121,6 +133,7 @@ namespace PyxisInterface
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(223, 186);
             this.Controls.Add(this.cancelBtn);
+            this.Controls.Add(this.SetupBtn);
             this.Controls.Add(this.TestConnection);
             this.Controls.Add(this.ConnectionMethodBox);
             this.Controls.Add(this.ConnectionMethod);
@@ -145,5 +158,6 @@ namespace PyxisInterface
         private System.Windows.Forms.ComboBox ConnectionMethodBox;
         private System.Windows.Forms.Button TestConnection;
         private System.Windows.Forms.Button cancelBtn;
+        private System.Windows.Forms.Button SetupBtn;
     }
 }

@@ -117,6 +117,7 @@ namespace PyxisInterface
                 return;
             }
             btnOk.Enabled = true;
+            SetupBtn.Enabled = true;
         }
 
         private void SetupDialog_Click(object sender, EventArgs e)

@@ -11,6 +11,7 @@ using System.Threading;
 using System.Diagnostics;
 using Jalrobex;
 using System.Timers;
+using ASCOM.PyxisUniversal;
 namespace PyxisServer
 {
   /// <summary>
