@@ -3,5 +3,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build PyxisRotator.sln
-export MONO_IOMAP=all
+gcc -shared -fPIC -o stubs/PyxisSerial/shim.so stubs/PyxisSerial/shim.c -ldl
+export MONO_IOMAP=all LD_PRELOAD=$PWD/stubs/PyxisSerial/shim.so
 xvfb-run -a dotnet test PyxisRotator.sln --no-build --logger "console;verbosity=normal"

@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace PyxisTests
+{
+    /// <summary>
+    /// Answers the dialogs that the code under test opens on this thread: a Windows Forms timer
+    /// ticks inside their modal loops and hands each newly opened form to the answer once.
+    /// </summary>
+    public sealed class DialogAnswerer : IDisposable
+    {
+        private readonly Timer timer = new Timer { Interval = 200 };
+        private readonly HashSet<Form> answered = new HashSet<Form>();
+
+        public DialogAnswerer(Action<Form> answer)
+        {
+            timer.Tick += (sender, e) =>
+            {
+                foreach (Form form in new List<Form>(Application.OpenForms.Cast()))
+                    if (form.Visible && answered.Add(form))
+                        answer(form);
+            };
+            timer.Start();
+        }
+
+        public void Dispose()
+        {
+            timer.Dispose();
+        }
+
+        public static T Get<T>(object owner, string field)
+        {
+            return (T)owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(owner);
+        }
+
+        public static void Click(Form form, string button)
+        {
+            Get<Button>(form, button).PerformClick();
+        }
+    }
+
+    static class FormCollectionExtensions
+    {
+        public static IEnumerable<Form> Cast(this FormCollection forms)
+        {
+            foreach (Form form in forms)
+                yield return form;
+        }
+    }
+}
