@@ -7,12 +7,15 @@ namespace PyxisTests
 {
     /// <summary>
     /// Answers the dialogs that the code under test opens on this thread: a Windows Forms timer
-    /// ticks inside their modal loops and hands each newly opened form to the answer once.
+    /// ticks inside their modal loops and posts each newly opened form to the answer once (posted,
+    /// so that a dialog the answer opens is answered too). A failed answer closes its form and is
+    /// thrown again on Dispose.
     /// </summary>
     public sealed class DialogAnswerer : IDisposable
     {
         private readonly Timer timer = new Timer { Interval = 200 };
         private readonly HashSet<Form> answered = new HashSet<Form>();
+        private Exception failure;
 
         public DialogAnswerer(Action<Form> answer)
         {
@@ -20,7 +23,15 @@ namespace PyxisTests
             {
                 foreach (Form form in new List<Form>(Application.OpenForms.Cast()))
                     if (form.Visible && answered.Add(form))
-                        answer(form);
+                        form.BeginInvoke(new Action(() =>
+                        {
+                            try { answer(form); }
+                            catch (Exception ex)
+                            {
+                                failure = failure ?? ex;
+                                form.Close();
+                            }
+                        }));
             };
             timer.Start();
         }
@@ -28,6 +39,8 @@ namespace PyxisTests
         public void Dispose()
         {
             timer.Dispose();
+            if (failure != null)
+                throw failure;
         }
 
         public static T Get<T>(object owner, string field)
