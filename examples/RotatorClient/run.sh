@@ -1,0 +1,30 @@
+#!/usr/bin/env bash
+# Runs the example client as an astronomy program runs the driver (see ../shared/HOST.md beside
+# the checkout): builds, puts the native PyxisServer.exe bundle in the driver's folder, starts the
+# Pyxis 2/3 serial stand-in (firmware PYXIS_FIRMWARE, default 3.5, on PYXIS_PORT, default
+# /dev/ttyUSB9), lists the simulated LE rotators (PYXISLE_SERIALS, default LE-1), and runs the
+# example under a Mono copy named RotatorClient, on $DISPLAY or else on Xvfb, until the server
+# has ended. Commands come on standard input.
+set -euo pipefail
+[ -n "${DISPLAY:-}" ] || exec xvfb-run -a bash "$0" "$@"
+here=$(cd "$(dirname "$0")" && pwd)
+root=$(cd "$here/../.." && pwd)
+bin="$here/bin/Debug/net48"
+server="$root/004_PyxisServer/bin/Debug/net48"
+dotnet build -v q -nologo "$here/RotatorClient.csproj" >&2
+dotnet build -v q -nologo "$root/004_PyxisServer/PyxisServer.csproj" >&2
+if [ ! "$bin/PyxisServer.exe" -nt "$server/PyxisServer.exe" ]; then
+  mkbundle --simple --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config \
+    -L /usr/lib/mono/4.5 -L "$server" -o "$bin/PyxisServer.exe" "$server/PyxisServer.exe" >&2
+  cp "$server/PyxisServer.exe.config" "$bin/"
+fi
+cp /usr/bin/mono-sgen "$bin/RotatorClient"
+port=${PYXIS_PORT:-/dev/ttyUSB9}
+bash "$root/stubs/PyxisSerial/line.sh" "${PYXIS_FIRMWARE:-3.5}" "$port" >&2
+trap 'bash "$root/stubs/PyxisSerial/line.sh" stop "$port"' EXIT
+# The bundled server finds its PyxisServer.exe.config in the working folder, so run from there.
+cd "$bin"
+export MONO_IOMAP=all LD_PRELOAD="$root/stubs/PyxisSerial/shim.so" PYXISLE_SERIALS="${PYXISLE_SERIALS:-LE-1}"
+./RotatorClient RotatorClient.exe
+# The server ends by itself a few seconds after its last client has gone: wait for it.
+while pgrep -x PyxisServer.exe >/dev/null; do sleep 1; done
