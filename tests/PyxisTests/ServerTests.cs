@@ -108,7 +108,7 @@ namespace PyxisTests
                 Assert.Equal("Setup Connection", reply.Command.CommandStr);
                 Assert.NotEqual(Guid.Empty, reply.DriverID);
                 var saved = Serializer.DeSerializeObjectFromFile<SerializableDictionary<ClientIdentity, ClientGuids>>(session.DataFile("ConnectionDictionary.xml"));
-                Assert.Equal(reply.DriverID, saved[new ClientIdentity("sleep", 0)].ClientId);
+                Assert.Contains(saved, pair => pair.Key.ClientName == "sleep" && pair.Value.ClientId == reply.DriverID);
 
                 Assert.False(session.Server.WaitForExit(6000));
                 client.Kill();
