@@ -57,13 +57,13 @@ namespace RedCorona.Net
 
         public void SendMessage(uint code, byte[] bytes, byte paramType, int len)
         {
-            Send(Encoding.UTF8.GetBytes(code.ToString("X8") + " " + Encoding.UTF8.GetString(bytes, 0, len) + "\n"));
+            Send(bytes, len);
         }
 
-        internal void Send(byte[] bytes)
+        internal void Send(byte[] bytes, int len = -1)
         {
             lock (sendLock)
-                socket.Send(bytes);
+                socket.Send(bytes, len < 0 ? bytes.Length : len, SocketFlags.None);
         }
 
         internal void Close()
