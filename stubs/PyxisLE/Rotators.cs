@@ -4,6 +4,7 @@
 // toward its target at a steady rate on a background timer.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 namespace PyxisInterface.PyxisDevices.PyxisLE
@@ -19,11 +20,11 @@ namespace PyxisInterface.PyxisDevices.PyxisLE
                 var list = new List<Rotator>();
                 string serials = Environment.GetEnvironmentVariable("PYXISLE_SERIALS") ?? "";
                 lock (attached)
-                    foreach (string serial in serials.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                    foreach (string serial in serials.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()))
                     {
                         Rotator rotator;
-                        if (!attached.TryGetValue(serial.Trim(), out rotator))
-                            attached[serial.Trim()] = rotator = new Rotator(serial.Trim());
+                        if (!attached.TryGetValue(serial, out rotator))
+                            attached[serial] = rotator = new Rotator(serial);
                         list.Add(rotator);
                     }
                 return list;

@@ -35,9 +35,10 @@ static class PyxisSerialDevice
             command.Append((char)b);
             if (command[0] == 'Q' && command.Length == 2)
             {
-                if (command.ToString() == "QQ")
+                bool halt = command.ToString() == "QQ";
+                if (halt)
                     Halt();
-                command.Remove(0, command[1] == 'Q' && command.ToString() != "QQ" ? 1 : 2);
+                command.Remove(0, halt ? 2 : 1);
             }
             else if (command[0] != 'C' && command[0] != 'Q')
                 command.Clear();
