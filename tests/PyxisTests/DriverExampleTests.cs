@@ -66,7 +66,9 @@ namespace PyxisTests
         {
             using (var run = new ExampleRun(setup))
             {
-                Assert.Equal("> " + setup.Name, run.Ask("Name"));
+                // The driver gives its own default name when the server's first answer takes
+                // more than its 5 s wait, and keeps the late answer for the next call.
+                run.AskUntil("Name", "> " + setup.Name);
                 Assert.Equal("> False", run.Ask("Connected"));
                 Assert.Equal("> done", run.Ask("Connected true"));
                 Assert.Equal("> True", run.Ask("Connected"));

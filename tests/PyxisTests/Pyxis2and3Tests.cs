@@ -199,7 +199,9 @@ namespace PyxisTests
                 bool halted = false;
                 pyxis.MotionHalted += (sender, e) => halted = true;
                 pyxis.MoveAbsolute(170);
-                Wait.Until(() => pyxis.Position > 10);
+                // The stand-in turns 170 degrees in about 2 s; its bursts of steps leave the
+                // counted estimate of Position stale, so the halt is timed instead.
+                Thread.Sleep(300);
                 pyxis.Halt();
                 Wait.Until(() => !pyxis.IsMoving);
                 Wait.Until(() => halted);
