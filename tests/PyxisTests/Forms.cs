@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -21,7 +22,7 @@ namespace PyxisTests
         {
             timer.Tick += (sender, e) =>
             {
-                foreach (Form form in new List<Form>(Application.OpenForms.Cast()))
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                     if (form.Visible && answered.Add(form))
                         form.BeginInvoke(new Action(() =>
                         {
@@ -51,15 +52,6 @@ namespace PyxisTests
         public static void Click(Form form, string button)
         {
             Get<Button>(form, button).PerformClick();
-        }
-    }
-
-    static class FormCollectionExtensions
-    {
-        public static IEnumerable<Form> Cast(this FormCollection forms)
-        {
-            foreach (Form form in forms)
-                yield return form;
         }
     }
 }
