@@ -13,7 +13,9 @@ namespace CommunicationObjects {
 			var       processStarts  = new List <DateTime> ( );
 
 			foreach ( var p in paintPrograms ) {
-				if ( p.ProcessName == programName ) processStarts.Add ( p.StartTime );
+				try {
+					if ( p.ProcessName == programName ) processStarts.Add ( p.StartTime );
+				} catch ( InvalidOperationException ) { } // exited since it was listed
 			}
 
 			processStarts.Sort ( );

@@ -110,10 +110,14 @@ namespace ASCOM.PyxisUniversal
                 Process[] listProcesses = Process.GetProcesses();
                 foreach (Process p in listProcesses)
                 {
-                    if (p.ProcessName == "PyxisServer")
+                    try
                     {
-                        return;
+                        if (p.ProcessName == "PyxisServer")
+                        {
+                            return;
+                        }
                     }
+                    catch (InvalidOperationException) { } // exited since it was listed
                 }
 
                 pendingTransactions.Clear();
@@ -129,10 +133,14 @@ namespace ASCOM.PyxisUniversal
 
             foreach (Process p in listProcesses)
             {
-                if (p.ProcessName == "PyxisServer")
+                try
                 {
-                    return true;
+                    if (p.ProcessName == "PyxisServer")
+                    {
+                        return true;
+                    }
                 }
+                catch (InvalidOperationException) { } // exited since it was listed
             }
 
             return false;

@@ -103,7 +103,11 @@ namespace PyxisServer
       {
         foreach (Process proc in allProcesses)
         {
-          if (proc.ProcessName == client.ClientName && connClients.TryGetValue(client.ClientName) == proc.Id) return false;
+          try
+          {
+            if (proc.ProcessName == client.ClientName && connClients.TryGetValue(client.ClientName) == proc.Id) return false;
+          }
+          catch (InvalidOperationException) { } // exited since it was listed
         }
       }
       return true;

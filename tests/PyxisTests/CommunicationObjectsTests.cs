@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using CommunicationObjects;
 using Xunit;
 
@@ -59,6 +61,26 @@ namespace PyxisTests
             Assert.NotEqual(first, new ClientIdentity("SkyX", 1));
             Assert.False(first.Equals("MaxIm"));
             Assert.Equal(new ClientIdentity().GetHashCode(), new ClientIdentity(null, 0).GetHashCode());
+        }
+
+        [Fact]
+        public void InstanceNumberPassesOverProcessesThatExitWhileListed()
+        {
+            Process self = Process.GetCurrentProcess();
+            int expected = InstanceMethods.GetProgramInstanceNumber(self.ProcessName, self.Id);
+            var stop = DateTime.Now.AddSeconds(3);
+            var churn = new Thread(() =>
+            {
+                while (DateTime.Now < stop)
+                    Process.Start(new ProcessStartInfo("true") { UseShellExecute = false }).WaitForExit();
+            });
+            churn.Start();
+            try
+            {
+                while (DateTime.Now < stop)
+                    Assert.Equal(expected, InstanceMethods.GetProgramInstanceNumber(self.ProcessName, self.Id));
+            }
+            finally { churn.Join(); }
         }
     }
 }
