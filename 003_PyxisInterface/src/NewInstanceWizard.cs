@@ -37,6 +37,7 @@ namespace PyxisInterface
             // binding the data source does not trigger the handler.
             PyxisTypeBox.SelectedIndex = -1;
             PyxisTypeBox.SelectedIndexChanged += new EventHandler(PyxisTypeBox_SelectedIndexChanged);
+            this.FormClosed += new FormClosedEventHandler(NewInstanceWizard_FormClosed);
 
             ReturnPyxisData.Name = name;
             NameLbl.Text = name;
@@ -87,10 +88,15 @@ namespace PyxisInterface
             }
             ReturnPyxisData.PyxisType = type;
             ConnectionMethodBox.Enabled = true;
+            // A new model needs a new connection test before OK.
+            btnOk.Enabled = false;
+            SetupBtn.Enabled = false;
         }
 
         private void ConnectionMethodBox_SelectedIndexChanged(object sender, EventArgs e)
         {
+            btnOk.Enabled = false;
+            SetupBtn.Enabled = false;
             if (ConnectionMethodBox.SelectedIndex < 0)
                 return;
             ReturnPyxisData.ConnectionData = ConnectionMethodBox.Items[ConnectionMethodBox.SelectedIndex].ToString();
@@ -101,7 +107,11 @@ namespace PyxisInterface
         private void TestConnection_Click(object sender, EventArgs e)
         {
             // A new device object is built on every test from the currently chosen model and
-            // connection.
+            // connection; the one tested before is released first, and OK waits for this test.
+            if (myPyxis != null && myPyxis.Connected)
+                myPyxis.Connected = false;
+            btnOk.Enabled = false;
+            SetupBtn.Enabled = false;
             if (ReturnPyxisData.PyxisType == PyxisTypes.PyxisLE)
                 myPyxis = new PyxisLEWrapper(ReturnPyxisData);
             else
@@ -130,6 +140,16 @@ namespace PyxisInterface
         {
             this.DialogResult = DialogResult.Cancel;
             this.Close();
+        }
+
+        /// <summary>
+        /// However the wizard closes (Cancel, the close box or OK), a tested device is released so
+        /// that its port or unit is free again.
+        /// </summary>
+        private void NewInstanceWizard_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            if (myPyxis != null && myPyxis.Connected)
+                myPyxis.Connected = false;
         }
     }
 }

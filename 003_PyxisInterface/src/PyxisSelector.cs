@@ -19,16 +19,17 @@ namespace PyxisInterface
         public static IPyxis GetInstance(PyxisTypes pyxisType, string programId, int instanceNumber)
         {
             // Serializes callers so the counter increment is not lost when clients connect at
-            // once.
+            // once; the message box is shown outside the lock, so it holds up only its own caller.
+            int clientNumber;
             lock (typeof(IPyxis))
             {
-                connectedClients++;
-                // Blocks the calling thread until the message box is dismissed.
-                System.Windows.Forms.MessageBox.Show(connectedClients + Environment.NewLine + programId);
-                // Each call returns a new device object; nothing is shared between clients or
-                // added to PyxisList.
-                return new Pyxis2and3(new PyxisData());
+                clientNumber = ++connectedClients;
             }
+            // Blocks the calling thread until the message box is dismissed.
+            System.Windows.Forms.MessageBox.Show(clientNumber + Environment.NewLine + programId);
+            // Each call returns a new device object; nothing is shared between clients or
+            // added to PyxisList.
+            return new Pyxis2and3(new PyxisData());
         }
 
         private int GetPyxisInstanceNumber(PyxisTypes pyxisType, string programId, int instanceNumber)

@@ -205,8 +205,15 @@ namespace PyxisTests
                 pyxis.Halt();
                 Wait.Until(() => !pyxis.IsMoving);
                 Wait.Until(() => halted);
+                Assert.InRange(pyxis.Position, 0.1, 169.9);
                 pyxis.RedefineSkyPAOffset(0);
                 Assert.InRange(pyxis.SkyPAOffset, -169.9, -0.1);
+
+                // A halt with nothing moving leaves the next move alone.
+                pyxis.Halt();
+                pyxis.MoveAbsolute(10);
+                Wait.Until(() => !pyxis.IsMoving);
+                Assert.Equal(10, pyxis.Position, 2);
             });
         }
 

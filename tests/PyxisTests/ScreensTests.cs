@@ -48,6 +48,28 @@ namespace PyxisTests
         }
 
         [Fact]
+        public void WizardReleasesEachTestedDeviceAndOffersOkOnlyForATestedConnection()
+        {
+            IPyxis retested, closed;
+            using (var wizard = new NewInstanceWizard("Scope"))
+            {
+                wizard.Show();
+                CreateLEInstance(wizard, "LE-1");
+                retested = DialogAnswerer.Get<IPyxis>(wizard, "myPyxis");
+                DialogAnswerer.Click(wizard, "TestConnection");
+                closed = DialogAnswerer.Get<IPyxis>(wizard, "myPyxis");
+                Assert.False(retested.Connected);
+                Assert.True(closed.Connected);
+
+                DialogAnswerer.Get<ComboBox>(wizard, "ConnectionMethodBox").SelectedItem = "LE-2";
+                Assert.False(DialogAnswerer.Get<Button>(wizard, "btnOk").Enabled);
+                Assert.False(DialogAnswerer.Get<Button>(wizard, "SetupBtn").Enabled);
+                wizard.Close();
+            }
+            Assert.False(closed.Connected);
+        }
+
+        [Fact]
         public void SetupDialogOkChangesTheDeviceAndCancelChangesNothing()
         {
             var data = new PyxisData(PyxisTypes.Pyxis3, "Scope", Guid.NewGuid(), 10, "Default", "/dev/ttyUSB7", true, 45);
@@ -128,19 +150,38 @@ namespace PyxisTests
         public void SelectorCountsItsClientsAndHandsEachANewDevice()
         {
             var shown = new List<string>();
+            Form firstBox = null;
+            bool bothOpen = false;
+            IPyxis first = null, second = null;
+            var other = new System.Threading.Thread(() => second = PyxisSelector.GetInstance(PyxisTypes.Pyxis2, "Client", 0));
+            Func<int> count = () => (int)typeof(PyxisSelector).GetField("connectedClients", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            int before = count();
             using (new DialogAnswerer(form =>
             {
                 shown.Add(form.Text);
-                form.Close();
+                if (firstBox == null)
+                {
+                    // A second client asks while the first one's message is still open.
+                    firstBox = form;
+                    other.Start();
+                    var later = new Timer { Interval = 3000 };
+                    later.Tick += (sender, e) => { later.Dispose(); firstBox.Close(); };
+                    later.Start();
+                }
+                else
+                {
+                    bothOpen = firstBox.Visible;
+                    form.Close();
+                }
             }))
             {
-                IPyxis first = PyxisSelector.GetInstance(PyxisTypes.Pyxis2, "Client", 0);
-                int count = (int)typeof(PyxisSelector).GetField("connectedClients", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-                IPyxis second = PyxisSelector.GetInstance(PyxisTypes.Pyxis2, "Client", 0);
-                Assert.Equal(count + 1, (int)typeof(PyxisSelector).GetField("connectedClients", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null));
-                Assert.IsType<Pyxis2and3>(first);
-                Assert.NotSame(first, second);
+                first = PyxisSelector.GetInstance(PyxisTypes.Pyxis2, "Client", 0);
+                Wait.Until(() => { Application.DoEvents(); return !other.IsAlive; });
             }
+            Assert.True(bothOpen);
+            Assert.Equal(before + 2, count());
+            Assert.IsType<Pyxis2and3>(first);
+            Assert.NotSame(first, second);
             Assert.Equal(2, shown.Count);
         }
     }

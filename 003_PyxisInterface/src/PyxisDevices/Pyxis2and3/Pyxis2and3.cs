@@ -328,9 +328,10 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
                     return myPyxisData;
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                return myPyxisData;
+                EventLogger.LogMessage(ex);
+                throw;
             }
 
         }
@@ -864,7 +865,8 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
                     // 0 to 90 gives 90*1000/8 = 11250 ms.
                     moveTotalTime = new TimeSpan(0, 0, 0, 0, Math.Abs((int)currentDevicePosition - (int)targetDevicePosition) * 1000 / 8);
                     // Set before the monitor thread starts so a second goToPA is refused while
-                    // this move is running.
+                    // this move is running; a halt asked for before this move does not stop it.
+                    HaltNOW = false;
                     isMoving = true;
 
                     ThreadStart pst = 
@@ -1089,6 +1091,8 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
                                 if (s.Length - lastSLength > 20)                                                                                    
                                     TriggerAnEvent(ErrorOccurred, "The device did not respond to halt request");                                
                             }
+                            // The device stopped short of the target, so its position is read back.
+                            refreshDevicePosition();
 
 
                         }
@@ -1269,8 +1273,8 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
         {
             if (checkDeviceState() != DeviceStates.Connected)
                 throw new ApplicationException("Device must be connected in home the device");
-            if (isMoving)
-                throw new ApplicationException("Cannot home the device while it is already moving.");
+            if (isMoving || isHoming)
+                throw new ApplicationException("Cannot home the device while it is already moving or homing.");
 
             string sCmd = "CHOMEx";
             mySerialPort.DiscardInBuffer();
@@ -1287,6 +1291,7 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
                 throw new ApplicationException("Device did not start home.");
             }
 
+            HaltNOW = false;
             isHoming = true;
 
             ThreadStart pst =
@@ -1345,6 +1350,8 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
 
             if (checkDeviceState() != DeviceStates.Connected)
                 throw new ApplicationException("Device must be connected in order to change step rate");
+            if (isMoving || isHoming)
+                throw new ApplicationException("Cannot change step rate while the device is moving/homing");
 
             string strValue = r.ToString("00");
             string sCmd = "CTxx" + strValue;
@@ -1377,6 +1384,8 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
         {
             if (checkDeviceState() != DeviceStates.Connected)
                 throw new ApplicationException("Device must be connected in order to change step rate");
+            if (isMoving || isHoming)
+                throw new ApplicationException("Cannot read step rate while the device is moving/homing");
 
             string sCmd = "CUxxxx";
             mySerialPort.DiscardInBuffer();
@@ -1720,7 +1729,7 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
                      //check for credibility first
 
                 if (Math.Abs(targetDevicePosition - currentDevicePosition) < 0.5)
-                    return targetDevicePosition;
+                    return (targetDevicePosition + SkyPAOffset + 360) % 360;
 
                     
                     // Counted characters become degrees; for example, 1320 characters on a
