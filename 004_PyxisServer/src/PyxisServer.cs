@@ -47,10 +47,11 @@ namespace PyxisServer
     private static bool ClientConnection = false;
     private static System.Timers.Timer clientMonitor = new System.Timers.Timer();
     /// <summary>
-    /// Program name mapped to the process id that program sent in its handshake. AllClientsClosed
-    /// uses it to tell a live client from an unrelated process with the same name.
+    /// Each process id sent in a handshake mapped to its program name, so that every instance of a
+    /// program is recorded. AllClientsClosed uses it to tell a live client from an unrelated process
+    /// with the same name.
     /// </summary>
-    private static ExtendedBindingList<string, int> connClients = new ExtendedBindingList<string, int>();
+    private static ExtendedBindingList<int, string> connClients = new ExtendedBindingList<int, string>();
     /// <summary>
     /// Set true by the first handshake and false just before the server shuts down.
     /// </summary>
@@ -93,7 +94,7 @@ namespace PyxisServer
     }
     /// <summary>
     /// True when no known client is still running. A process counts only if both its name and its
-    /// id match what was recorded for that name at handshake. An empty ConnectionDictionary also
+    /// id match what one of that program's handshakes recorded. An empty ConnectionDictionary also
     /// yields true.
     /// </summary>
     private static bool AllClientsClosed()
@@ -105,7 +106,7 @@ namespace PyxisServer
         {
           try
           {
-            if (proc.ProcessName == client.ClientName && connClients.TryGetValue(client.ClientName) == proc.Id) return false;
+            if (proc.ProcessName == client.ClientName && connClients.TryGetValue(proc.Id) == client.ClientName) return false;
           }
           catch (InvalidOperationException) { } // exited since it was listed
         }
@@ -163,7 +164,9 @@ namespace PyxisServer
         PyxisData p = new PyxisData();
         foreach (Guid key in PyxisDataDictionary.Keys)
         {
-          if (PyxisDataDictionary.Keys.Contains(key))
+          // A device that already has a driver keeps it, with its connection and clients, when the
+          // dictionaries are loaded again after a setup dialog.
+          if (!PyxisInstanceDictionary.ContainsKey(key))
           {
             PyxisDataDictionary.TryGetValue(key, out p);
             switch (p.PyxisType)
@@ -281,7 +284,7 @@ namespace PyxisServer
                   }
                 }
               }
-              else if(PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).ConnectedClients.Contains(commMessage.DriverID) && PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).Connected)
+              else if(PyxisInstanceDictionary.ContainsKey(commMessage.Command.PyxisID) && PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).ConnectedClients.Contains(commMessage.DriverID) && PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).Connected)
               {
                 PyxisData pd = PyxisDataDictionary[commMessage.Command.PyxisID];
                 bool Reconnect = false;
@@ -292,9 +295,10 @@ namespace PyxisServer
                   PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).Connected = false;
                   Reconnect = true;
                 }
-                // The setup returned by the dialog replaces the stored one in memory. It is not
-                // saved to file here.
+                // The setup returned by the dialog replaces the stored one, in memory and in the
+                // setup file.
                 PyxisDataDictionary.TryUpdate(commMessage.Command.PyxisID, PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).SetupDialog(), pd);
+                Serializer.SerializeObject(PyxisDataDictionary, dataPath + pyxisDataDictionary);
                 if(Reconnect) PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).Connected = true;
               }
               else
@@ -724,7 +728,7 @@ namespace PyxisServer
       {
         // Exceptions from recording the name and process id are ignored, so the handshake still
         // completes.
-        connClients.Add(new KeyValuePair<string, int>(Convert.ToString(ClientData[0]), Convert.ToInt32(ClientData[1])));
+        connClients.Add(new KeyValuePair<int, string>(Convert.ToInt32(ClientData[1]), Convert.ToString(ClientData[0])));
       }
       catch { }
       if (ConnectionDictionary.Keys.Contains(new ClientIdentity(Convert.ToString(ClientData[0]), progInstNum)))

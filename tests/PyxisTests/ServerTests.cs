@@ -1,10 +1,16 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
 using CommunicationObjects;
 using Jalrobex;
 using PyxisInterface;
+using RedCorona.Net;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -101,6 +107,7 @@ namespace PyxisTests
         public void HandshakeGivesANewClientIdsAndTheServerEndsOnceTheClientIsGone()
         {
             using (Process client = StartClientProgram())
+            using (Process secondInstance = StartClientProgram())
             using (var session = new ServerSession())
             {
                 CommObj reply = session.Handshake(client);
@@ -110,6 +117,9 @@ namespace PyxisTests
                 var saved = Serializer.DeSerializeObjectFromFile<SerializableDictionary<ClientIdentity, ClientGuids>>(session.DataFile("ConnectionDictionary.xml"));
                 Assert.Contains(saved, pair => pair.Key.ClientName == "sleep" && pair.Value.ClientId == reply.DriverID);
 
+                // A second instance of the same program that ends first leaves the server running.
+                session.Handshake(secondInstance);
+                secondInstance.Kill();
                 Assert.False(session.Server.WaitForExit(6000));
                 client.Kill();
                 Assert.True(session.Server.WaitForExit(15000));
@@ -146,6 +156,63 @@ namespace PyxisTests
                 Assert.Equal("Error", error.Command.CommandStr);
                 Assert.Contains("No instance found", (string)error.Command.Payload[0]);
                 Assert.Equal("Position", error.Command.Payload[1]);
+            }
+        }
+
+        /// <summary>
+        /// The server's own message handling, called through reflection on this thread so that the
+        /// dialogs it opens can be answered; its replies come back over a loopback socket pair.
+        /// </summary>
+        [Fact]
+        public void SetupDialogSavesTheEditedSetupAndOffersTheInstancesForADeviceWithNoDriver()
+        {
+            Environment.SetEnvironmentVariable("PYXISLE_SERIALS", "LE-1");
+            Type server = Type.GetType("PyxisServer.PyxisServer, PyxisServer");
+            Func<string, FieldInfo> field = name => server.GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+            string folder = Path.Combine(Path.GetTempPath(), "pyxis-" + Guid.NewGuid()) + "/";
+            Guid le = Guid.NewGuid(), driver = Guid.NewGuid();
+            var setups = new SerializableDictionary<Guid, PyxisData>();
+            setups.TryAdd(le, new PyxisData(PyxisTypes.PyxisLE, "LE", le, 0, "Default", "LE-1", true, 0));
+            Serializer.SerializeObject(setups, folder + "PyxisDataDictionary.xml");
+            field("dataPath").SetValue(null, folder);
+            server.GetMethod("loadDictionaries", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var far = new TcpClient())
+            {
+                far.Connect((IPEndPoint)listener.LocalEndpoint);
+                var near = new ClientInfo(listener.AcceptSocket(), false);
+                var replies = new StreamReader(far.GetStream());
+                Func<string, Guid, object[], CommObj> send = (command, pyxisId, payload) =>
+                {
+                    var message = new CommObj { DriverID = driver };
+                    message.Command.CommandStr = command;
+                    message.Command.PyxisID = pyxisId;
+                    message.Command.Payload = payload;
+                    server.GetMethod("ParseMessage", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { near, Serializer.SerializeObject(message) });
+                    return Serializer.DeSerializeObject<CommObj>(replies.ReadLine());
+                };
+
+                Assert.Equal(new object[] { true }, send("Connect", le, new object[] { true }).Command.Payload);
+                using (new DialogAnswerer(form =>
+                {
+                    DialogAnswerer.Get<NumericUpDown>(form, "SkyPAOffsetBox").Value = 30.5m;
+                    DialogAnswerer.Click(form, "btnOk");
+                }))
+                    Assert.Equal("Setup Dialog", send("Setup Dialog", le, null).Command.CommandStr);
+                Assert.Equal(30.5, Serializer.DeSerializeObjectFromFile<SerializableDictionary<Guid, PyxisData>>(folder + "PyxisDataDictionary.xml")[le].SkyPAOffset);
+
+                var shown = new List<string>();
+                using (new DialogAnswerer(form =>
+                {
+                    shown.Add(form.GetType().Name);
+                    DialogAnswerer.Click(form, "cancelBtn");
+                }))
+                    Assert.Equal("Setup Dialog", send("Setup Dialog", Guid.NewGuid(), null).Command.CommandStr);
+                Assert.Equal(new[] { "InstanceControl" }, shown);
+                Assert.Single((IEnumerable)field("PyxisInstanceDictionary").GetValue(null));
+                Assert.Equal(new object[] { true }, send("Connected", le, null).Command.Payload);
             }
         }
     }
