@@ -4,7 +4,6 @@ using System.Configuration.Install;
 using System.Reflection;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Threading;
 
 namespace ASCOM.PyxisUniversal
 {
@@ -37,14 +36,13 @@ namespace ASCOM.PyxisUniversal
             if (Environment.Is64BitOperatingSystem)
             {
                 
-                // Process.Start does not wait, so both regasm runs may still be working when
-                // Install returns.
-                Process.Start(base32, install + target);
-                Process.Start(base64, install + target);
+                // Each regasm run is waited for, so Install returns only once both have registered.
+                RunRegasm(base32, install + target);
+                RunRegasm(base64, install + target);
             }
             else
             {
-                Process.Start(base32, install + target);
+                RunRegasm(base32, install + target);
             }
         }
 
@@ -52,20 +50,31 @@ namespace ASCOM.PyxisUniversal
         {
             if (Environment.Is64BitOperatingSystem)
             {
-                // Unregistration is also started without waiting. The fixed 4000 ms sleep gives
-                // regasm time to run before base.Uninstall removes the installed files.
-                Process.Start(base64, uninstall + target);
-                Process.Start(base32, uninstall + target);
-                Thread.Sleep(4000);
+                // Unregistration is also waited for, so base.Uninstall removes the installed files
+                // only after regasm has run.
+                RunRegasm(base64, uninstall + target);
+                RunRegasm(base32, uninstall + target);
                 
             }
             else
             {
-                Process.Start(base32, uninstall + target);                
-                Thread.Sleep(4000);
+                RunRegasm(base32, uninstall + target);                
             }
             base.Uninstall(savedState);
             
+        }
+
+        /// <summary>
+        /// Runs one regasm and waits for it to end; a failed run fails the install or uninstall.
+        /// </summary>
+        private static void RunRegasm(string tool, string arguments)
+        {
+            using (Process regasm = Process.Start(tool, arguments))
+            {
+                regasm.WaitForExit();
+                if (regasm.ExitCode != 0)
+                    throw new InstallException(tool + arguments + " failed with exit code " + regasm.ExitCode);
+            }
         }
 
         protected override void Dispose(bool disposing)

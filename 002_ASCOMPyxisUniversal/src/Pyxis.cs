@@ -57,9 +57,9 @@ namespace ASCOM.PyxisUniversal
 
         /// <summary>
         /// Ids still waiting for a reply. The socket read callback removes them while the caller's
-        /// thread polls, and both threads touch the list with no lock around it.
+        /// thread polls, so every access takes the collection's own lock.
         /// </summary>
-        private static List<uint> pendingTransactions = new List<uint>();
+        private static SynchronizedCollection<uint> pendingTransactions = new SynchronizedCollection<uint>();
 
         private static System.Timers.Timer aTimer = new System.Timers.Timer();
         
@@ -148,7 +148,7 @@ namespace ASCOM.PyxisUniversal
 
 
 
-        private object LockObject = new object();
+        private static object LockObject = new object();
         private object Lock2 = new object();
         static bool serverOnline = false;
         
@@ -223,11 +223,15 @@ namespace ASCOM.PyxisUniversal
             while (pendingTransactions.Contains(transactionId) & timeout < 500)
             {
                 
-                if(ErrorMessages.ContainsKey(transactionId)){
-                    CommObj errorObj = ErrorMessages.GetValue(transactionId);
-                    pendingTransactions.Remove(transactionId);
-                    ErrorMessages.RemoveValue(transactionId);
-                    throw new Exception((string)((object[])errorObj.Command.Payload)[0]);
+                lock (ErrorMessages)
+                {
+                    if (ErrorMessages.ContainsKey(transactionId))
+                    {
+                        CommObj errorObj = ErrorMessages.GetValue(transactionId);
+                        pendingTransactions.Remove(transactionId);
+                        ErrorMessages.RemoveValue(transactionId);
+                        throw new Exception((string)((object[])errorObj.Command.Payload)[0]);
+                    }
                 }
                 timeout++;
                 Thread.Sleep(10);
@@ -247,12 +251,15 @@ namespace ASCOM.PyxisUniversal
             while (pendingTransactions.Contains(transactionId))
             {
 
-                if (ErrorMessages.ContainsKey(transactionId))
+                lock (ErrorMessages)
                 {
-                    CommObj errorObj = ErrorMessages.GetValue(transactionId);
-                    pendingTransactions.Remove(transactionId);
-                    ErrorMessages.RemoveValue(transactionId);
-                    throw new Exception((string)((object[])errorObj.Command.Payload)[0]);
+                    if (ErrorMessages.ContainsKey(transactionId))
+                    {
+                        CommObj errorObj = ErrorMessages.GetValue(transactionId);
+                        pendingTransactions.Remove(transactionId);
+                        ErrorMessages.RemoveValue(transactionId);
+                        throw new Exception((string)((object[])errorObj.Command.Payload)[0]);
+                    }
                 }
                 timeout++;
                 Thread.Sleep(10);
@@ -431,7 +438,8 @@ namespace ASCOM.PyxisUniversal
                 // Errors are not cleared from pending here. The waiting thread finds them in
                 // ErrorMessages and throws.
                 case "Error":
-                    ErrorMessages.Add(new KeyValuePair<uint, CommObj>(messageObj.TransactionID, messageObj));
+                    lock (ErrorMessages)
+                        ErrorMessages.Add(new KeyValuePair<uint, CommObj>(messageObj.TransactionID, messageObj));
                     break;
 
                 // Unknown commands are ignored, so their caller's wait times out.
@@ -594,7 +602,9 @@ namespace ASCOM.PyxisUniversal
         /// </summary>
         public void Dispose()
         {
-            // Clean up the tracelogger and util objects
+            // Clean up the tracelogger and util objects, and take this object's handler off the
+            // shared server-watch timer
+            aTimer.Elapsed -= OnTimedEvent;
             tl.Enabled = false;
             tl.Dispose();
             tl = null;
