@@ -1091,7 +1091,7 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
                                 if (s.Length - lastSLength > 20)                                                                                    
                                     TriggerAnEvent(ErrorOccurred, "The device did not respond to halt request");                                
                             }
-                            // The device stopped short of the target, so its position is read back.
+                            // A halted move may end short of its target, so the position is read back.
                             refreshDevicePosition();
 
 
