@@ -10,9 +10,9 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 root=$(cd "$here/../.." && pwd)
 bin="$here/bin/Debug/net48"
-server="$root/004_PyxisServer/bin/Debug/net48"
+server="$root/PyxisServer/bin/Debug/net48"
 dotnet build -v q -nologo "$here/RotatorClient.csproj" >&2
-dotnet build -v q -nologo "$root/004_PyxisServer/PyxisServer.csproj" >&2
+dotnet build -v q -nologo "$root/PyxisServer/PyxisServer.csproj" >&2
 # The forms' resources need System.Resources.Extensions, which no assembly references by name.
 if [ ! "$bin/PyxisServer.exe" -nt "$server/PyxisServer.exe" ]; then
   mkbundle --simple --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config \

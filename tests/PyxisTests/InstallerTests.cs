@@ -14,7 +14,7 @@ namespace PyxisTests
             var start = new ProcessStartInfo(program, arguments)
             {
                 UseShellExecute = false,
-                WorkingDirectory = Path.Combine(SerialLine.Repository, "002_ASCOMPyxisUniversal", "bin", "Debug", "net48")
+                WorkingDirectory = Path.Combine(SerialLine.Repository, "ASCOM.PyxisUniversal", "bin", "Debug", "net48")
             };
             start.EnvironmentVariables["XDG_DATA_HOME"] = dataFolder;
             start.EnvironmentVariables["systemroot"] = Path.Combine(SerialLine.Repository, "stubs", "regasm", "bin", "systemroot");
