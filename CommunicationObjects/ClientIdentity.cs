@@ -16,8 +16,7 @@ namespace CommunicationObjects {
 		/// </summary>
 		public override int GetHashCode ( ) {
 			if ( ClientName == null && ClientInstanceNumber == 0 ) return 0;
-			var hashCode = ( ClientName == null ? 0 : ClientName.GetHashCode ( ) ) + ClientInstanceNumber.GetHashCode ( );
-			return ( hashCode ).GetHashCode ( );
+			return ( ClientName == null ? 0 : ClientName.GetHashCode ( ) ) + ClientInstanceNumber.GetHashCode ( );
 		}
 
 		/// <summary>

@@ -9,10 +9,10 @@ namespace CommunicationObjects {
 		/// process's start time is not listed.
 		/// </summary>
 		public static int GetProgramInstanceNumber ( string programName, int processId ) {
-			Process[] paintPrograms  = Process.GetProcesses ( );
+			Process[] processes      = Process.GetProcesses ( );
 			var       processStarts  = new List <DateTime> ( );
 
-			foreach ( var p in paintPrograms ) {
+			foreach ( var p in processes ) {
 				try {
 					if ( p.ProcessName == programName ) processStarts.Add ( p.StartTime );
 				} catch ( InvalidOperationException ) { } // exited since it was listed

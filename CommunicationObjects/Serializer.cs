@@ -68,7 +68,7 @@ namespace CommunicationObjects {
 			}
 
 			try {
-				var serializer = new System.Xml.Serialization.XmlSerializer ( typeof ( T ) );
+				var serializer = new XmlSerializer ( typeof ( T ) );
 
 				// Input must be Base64 of UTF-8 XML, as the string SerializeObject produces.
 				using ( TextReader reader = new StringReader ( Base64Decode ( serializedObject ) ) ) {
@@ -96,16 +96,13 @@ namespace CommunicationObjects {
 			}
 
 			try {
-				var xmlString = string.Empty;
 				// A null resolver stops external DTDs and entities from being fetched during the
 				// load.
 				var xmlDoc    = new XmlDocument ( ) { XmlResolver = null };
 				xmlDoc.Load ( fileName );
-				xmlString = xmlDoc.OuterXml;
 
-				using ( var read = new StringReader ( xmlString ) ) {
-					Type                   outType    = typeof( T );
-					var                    serializer = new XmlSerializer( outType );
+				using ( var read = new StringReader ( xmlDoc.OuterXml ) ) {
+					var                    serializer = new XmlSerializer( typeof( T ) );
 					XmlReader              reader     = new XmlTextReader( read ) { XmlResolver = null };
 					obj = ( T )serializer.Deserialize ( reader );
 					reader.Close ( );
