@@ -16,8 +16,8 @@ namespace ASCOM.PyxisUniversal
         /// Paths to the .NET 4.0 regasm tools: the 32-bit one writes COM registration into the
         /// 32-bit registry view, the 64-bit one into the 64-bit view.
         /// </summary>
-        private string base32 = CustomActions.root + "\\Microsoft.NET\\Framework\\v4.0.30319\\regasm.exe";
-        private string base64 = CustomActions.root + "\\Microsoft.NET\\Framework64\\v4.0.30319\\regasm.exe";
+        private string regasm32 = CustomActions.root + "\\Microsoft.NET\\Framework\\v4.0.30319\\regasm.exe";
+        private string regasm64 = CustomActions.root + "\\Microsoft.NET\\Framework64\\v4.0.30319\\regasm.exe";
         private string install = " /codebase ";
         private string uninstall = " /unregister ";
         private string target = "\"" + Assembly.GetExecutingAssembly().Location + "\"";
@@ -37,12 +37,12 @@ namespace ASCOM.PyxisUniversal
             {
                 
                 // Each regasm run is waited for, so Install returns only once both have registered.
-                RunRegasm(base32, install + target);
-                RunRegasm(base64, install + target);
+                RunRegasm(regasm32, install + target);
+                RunRegasm(regasm64, install + target);
             }
             else
             {
-                RunRegasm(base32, install + target);
+                RunRegasm(regasm32, install + target);
             }
         }
 
@@ -52,13 +52,13 @@ namespace ASCOM.PyxisUniversal
             {
                 // Unregistration is also waited for, so base.Uninstall removes the installed files
                 // only after regasm has run.
-                RunRegasm(base64, uninstall + target);
-                RunRegasm(base32, uninstall + target);
+                RunRegasm(regasm64, uninstall + target);
+                RunRegasm(regasm32, uninstall + target);
                 
             }
             else
             {
-                RunRegasm(base32, uninstall + target);                
+                RunRegasm(regasm32, uninstall + target);                
             }
             base.Uninstall(savedState);
             

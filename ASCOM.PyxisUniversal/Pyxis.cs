@@ -61,7 +61,7 @@ namespace ASCOM.PyxisUniversal
         /// </summary>
         private static SynchronizedCollection<uint> pendingTransactions = new SynchronizedCollection<uint>();
 
-        private static System.Timers.Timer aTimer = new System.Timers.Timer();
+        private static System.Timers.Timer serverWatchTimer = new System.Timers.Timer();
         
         public Rotator()
         {
@@ -73,16 +73,17 @@ namespace ASCOM.PyxisUniversal
             SupportedActionsList.Add("Wake");
             
 
-            // Lock2 is an instance field, so this lock only serialises one object's constructor.
+            // ConstructorLock is an instance field, so this lock only serialises one object's
+            // constructor.
             // Two Rotator instances can still each start a server and a client.
-            lock (Lock2)
+            lock (ConstructorLock)
             {
                 startServer();
                 ReadProfile();
                 // Every construction adds another Elapsed handler to the one shared static timer,
                 // so handlers pile up across instances.
-                aTimer.Elapsed += new ElapsedEventHandler(OnTimedEvent);
-                aTimer.Interval = 1000;
+                serverWatchTimer.Elapsed += new ElapsedEventHandler(OnTimedEvent);
+                serverWatchTimer.Interval = 1000;
                 tl = new TraceLogger("", "PyxisUniversal");
                 tl.Enabled = traceState;
                 tl.LogMessage("Rotator", "Starting initialisation");
@@ -149,7 +150,7 @@ namespace ASCOM.PyxisUniversal
 
 
         private static object LockObject = new object();
-        private object Lock2 = new object();
+        private object ConstructorLock = new object();
         static bool serverOnline = false;
         
 
@@ -166,9 +167,9 @@ namespace ASCOM.PyxisUniversal
                 string Launch = assemblyFolder + "\\PyxisServer.exe";
 
 
-                Process kill = new Process();
-                kill.StartInfo.FileName = Launch;
-                kill.Start();
+                Process server = new Process();
+                server.StartInfo.FileName = Launch;
+                server.Start();
 
                 int i = 0;
                 Thread.Sleep(250);
@@ -230,7 +231,7 @@ namespace ASCOM.PyxisUniversal
                         CommObj errorObj = ErrorMessages.GetValue(transactionId);
                         pendingTransactions.Remove(transactionId);
                         ErrorMessages.RemoveValue(transactionId);
-                        throw new Exception((string)((object[])errorObj.Command.Payload)[0]);
+                        throw new Exception((string)errorObj.Command.Payload[0]);
                     }
                 }
                 timeout++;
@@ -258,7 +259,7 @@ namespace ASCOM.PyxisUniversal
                         CommObj errorObj = ErrorMessages.GetValue(transactionId);
                         pendingTransactions.Remove(transactionId);
                         ErrorMessages.RemoveValue(transactionId);
-                        throw new Exception((string)((object[])errorObj.Command.Payload)[0]);
+                        throw new Exception((string)errorObj.Command.Payload[0]);
                     }
                 }
                 timeout++;
@@ -289,9 +290,9 @@ namespace ASCOM.PyxisUniversal
             infoObj.Command.CommandStr = "Setup Connection";
             infoObj.TimeStamp = System.DateTime.Now;
             infoObj.Command.Payload = new object[3];
-            ((object[])infoObj.Command.Payload)[0] = currentProcess.ProcessName;
-            ((object[])infoObj.Command.Payload)[1] = currentProcess.Id.ToString();
-            ((object[])infoObj.Command.Payload)[2] = currentProcess.StartTime.ToString();
+            infoObj.Command.Payload[0] = currentProcess.ProcessName;
+            infoObj.Command.Payload[1] = currentProcess.Id.ToString();
+            infoObj.Command.Payload[2] = currentProcess.StartTime.ToString();
             return infoObj;
         }
 
@@ -354,7 +355,7 @@ namespace ASCOM.PyxisUniversal
                     driverId = messageObj.DriverID;
                     pyxisId = messageObj.Command.PyxisID;
                     serverOnline = true;
-                    aTimer.Start();
+                    serverWatchTimer.Start();
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
 
@@ -364,7 +365,7 @@ namespace ASCOM.PyxisUniversal
                     break;
  
                 case "Name":
-                    name = (string)((object[])messageObj.Command.Payload)[0];
+                    name = (string)messageObj.Command.Payload[0];
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
 
@@ -376,7 +377,7 @@ namespace ASCOM.PyxisUniversal
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "Position":
-                    rotatorPosition = (float)((object[])messageObj.Command.Payload)[0];
+                    rotatorPosition = (float)messageObj.Command.Payload[0];
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "MoveAbsolute":
@@ -384,7 +385,7 @@ namespace ASCOM.PyxisUniversal
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "Can Reverse":
-                    canReverse = (bool)((object[])messageObj.Command.Payload)[0];
+                    canReverse = (bool)messageObj.Command.Payload[0];
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "Halt":
@@ -392,7 +393,7 @@ namespace ASCOM.PyxisUniversal
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "GetReverse":
-                    isReversed = (bool)((object[])messageObj.Command.Payload)[0];
+                    isReversed = (bool)messageObj.Command.Payload[0];
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "SetReverse":
@@ -400,15 +401,15 @@ namespace ASCOM.PyxisUniversal
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "StepSize":
-                    stepSize = (float)((object[])messageObj.Command.Payload)[0];
+                    stepSize = (float)messageObj.Command.Payload[0];
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "isMoving":
-                    isMoving = (bool)((object[])messageObj.Command.Payload)[0];
+                    isMoving = (bool)messageObj.Command.Payload[0];
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "TargetPosition":
-                    targetPosition = (float)((object[])messageObj.Command.Payload)[0];
+                    targetPosition = (float)messageObj.Command.Payload[0];
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
 
@@ -422,11 +423,11 @@ namespace ASCOM.PyxisUniversal
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "IsHoming":
-                    isHoming = (bool)((object[])messageObj.Command.Payload)[0];
+                    isHoming = (bool)messageObj.Command.Payload[0];
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "Connected":
-                    connectedState = (bool)((object[])messageObj.Command.Payload)[0];
+                    connectedState = (bool)messageObj.Command.Payload[0];
                     pendingTransactions.Remove(messageObj.TransactionID);
                     break;
                 case "Sleep":
@@ -604,7 +605,7 @@ namespace ASCOM.PyxisUniversal
         {
             // Clean up the tracelogger and util objects, and take this object's handler off the
             // shared server-watch timer
-            aTimer.Elapsed -= OnTimedEvent;
+            serverWatchTimer.Elapsed -= OnTimedEvent;
             tl.Enabled = false;
             tl.Dispose();
             tl = null;
@@ -669,7 +670,7 @@ namespace ASCOM.PyxisUniversal
                        
                         System.Threading.Thread.Sleep(50);
                         // Turns on the shared server-watch timer.
-                        aTimer.Enabled = true;
+                        serverWatchTimer.Enabled = true;
                     }
                     catch
                     {
@@ -698,7 +699,7 @@ namespace ASCOM.PyxisUniversal
                     {
                         throw;
                     } 
-                    aTimer.Enabled = false;
+                    serverWatchTimer.Enabled = false;
 
                 }
             }
