@@ -242,7 +242,7 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
             //at the device position
             try
             {
-                EventLogger.LogMessage("MoveAbsolute Requested to Position " + Position.ToString(), TraceLevel.Info); ;
+                EventLogger.LogMessage("MoveAbsolute Requested to Position " + Position.ToString(), TraceLevel.Info);
 
                 if (IsHighRes)
                 {
@@ -346,10 +346,10 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
             {
                 if (IsHighRes)
                 {
-                    return (float)(360f / Resolution);
+                    return 360f / Resolution;
                 }
                 else
-                    return (float)1;
+                    return 1;
             }
         }
 
@@ -774,7 +774,7 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
                 if ((cp <= 180) && (tp >= 181))
                     mGuessDirection = CW;
                 else
-                    mGuessDirection = mGuessDirection = CCW;
+                    mGuessDirection = CCW;
 
             }
             else if (tp < cp)
@@ -783,7 +783,7 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
                 if ((tp <= 180) && (cp >= 181))
                     mGuessDirection =  CCW ;
                 else
-                    mGuessDirection = mGuessDirection = CW;
+                    mGuessDirection = CW;
 
             }
             else
@@ -815,10 +815,9 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
 
             if (pyxisIsHighRes)
             {
-                double mres = (double)Resolution;
                 // High-res positions are sent as step counts; for example, a 2 inch device (5280
                 // steps) moving to 90 degrees gets 90*5280/360 = 1320, sent as C01320.
-                double cPos = ((double)(((double)PA * mres) / 360));
+                double cPos = PA * Resolution / 360;
                 cPos = Math.Round(cPos); //form value needs to be integer
 
                 sCmd = "C" + cPos.ToString("00000");
@@ -869,15 +868,7 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
                     HaltNOW = false;
                     isMoving = true;
 
-                    ThreadStart pst = 
-                        new ThreadStart(
-                            () => 
-                                {
-                                    MotionMonitor(resp, EventArgs.Empty); 
-                                });
-
-
-                    MotionMonitorThread = new Thread(pst);
+                    MotionMonitorThread = new Thread(() => MotionMonitor(resp, EventArgs.Empty));
                     MotionMonitorThread.Start();
 
                     TriggerAnEvent(MotionStarted, null);
@@ -986,8 +977,8 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
         private void MotionMonitor(object sender, EventArgs e)
         {
             String s = sender.ToString();
-            int LastValue = 1;
-            int bTR = 0;
+            int lastBytesToRead = 1;
+            int bytesToRead = 0;
             DateTime LastCharReceived = new DateTime();
             try
             {
@@ -1002,24 +993,24 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
                         // every 10 ms, so a halt takes effect on the next pass.
                         while (!HaltNOW)
                         {
-                            bTR = mySerialPort.BytesToRead;
+                            bytesToRead = mySerialPort.BytesToRead;
 
                             // More than 10 pending bytes are drained into s so the port buffer
                             // does not grow during a long move; the progress count then comes from
                             // s.Length plus whatever is still pending.
-                            if (bTR > 10)
+                            if (bytesToRead > 10)
                             {
                                 //empty the port, 
                                 s += mySerialPort.ReadExisting();
                                 LastCharReceived = DateTime.Now;
                             }
-                            else if (bTR != LastValue)
+                            else if (bytesToRead != lastBytesToRead)
                             {
-                                LastValue = bTR;
+                                lastBytesToRead = bytesToRead;
                                 // StepsMoved is the total of characters drained into s plus bytes
                                 // still waiting, which CurrentAdjustedPA turns into degrees while
                                 // the move runs.
-                                StepsMoved = bTR + s.Length;
+                                StepsMoved = bytesToRead + s.Length;
                                 LastCharReceived = DateTime.Now;
                             }
 
@@ -1294,15 +1285,7 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
             HaltNOW = false;
             isHoming = true;
 
-            ThreadStart pst =
-                       new ThreadStart
-                           (() =>
-                           {
-                               MotionMonitor("", EventArgs.Empty);
-                           });
-
-
-            MotionMonitorThread = new Thread(pst);
+            MotionMonitorThread = new Thread(() => MotionMonitor("", EventArgs.Empty));
             MotionMonitorThread.Start();
 
             TriggerAnEvent(MotionStarted, null);
@@ -1652,7 +1635,7 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
                 //varables like load or friction.
 
                 //the purpose of this method is to give a programmer an idea of what the speed should be
-                double rev = 1 / (((double)this.Resolution * (double)StepTime) / 360000);
+                double rev = 1 / (((double)this.Resolution * StepTime) / 360000);
                 return Math.Round(rev, 3);
             }
         }
@@ -1823,7 +1806,7 @@ namespace PyxisInterface.PyxisDevices.Pyxis2and3
         private double currentDevicePosition;
 
         private SerialPort mySerialPort;
-        private int mGuessDirection = 0;
+        private int mGuessDirection = CW;
         private volatile bool isHoming;
         private volatile bool isMoving;
 
