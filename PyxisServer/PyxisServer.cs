@@ -40,11 +40,11 @@ namespace PyxisServer
     /// </summary>
     private static KeyedList<Guid, IPyxis> PyxisInstanceDictionary =
            new KeyedList<Guid, IPyxis>();
-    private static string dataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Jalrobex\\PyxisData\\".ToString();
+    private static string dataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Jalrobex\\PyxisData\\";
     private static string connectionDictionaryName = "ConnectionDictionary.xml";
-    private static string pyxisDataDictionary = "PyxisDataDictionary.xml";
+    private static string pyxisDataDictionaryName = "PyxisDataDictionary.xml";
     private static string InstanceNotFoundWarning = "No instance found, Check your instance settings";
-    private static bool ClientConnection = false;
+    private static bool ClientHasConnected = false;
     private static System.Timers.Timer clientMonitor = new System.Timers.Timer();
     /// <summary>
     /// Each process id sent in a handshake mapped to its program name, so that every instance of a
@@ -80,12 +80,12 @@ namespace PyxisServer
     }
     /// <summary>
     /// Runs on a timer thread. The server never exits before at least one client has completed a
-    /// handshake, since ClientConnection is set only in SetupConnection. Without that flag, a
+    /// handshake, since ClientHasConnected is set only in SetupConnection. Without that flag, a
     /// server started ahead of its clients would quit within five seconds.
     /// </summary>
     private void OnTimedEvent(object source, ElapsedEventArgs e)
     {
-      if (ClientConnection && (AllClientsClosed()))
+      if (ClientHasConnected && (AllClientsClosed()))
       {
         isRunning = false;
         PyxisInterfaceServer.Close();
@@ -126,7 +126,7 @@ namespace PyxisServer
       catch { }
       try
       {
-        PyxisDataDictionary = Serializer.DeSerializeObjectFromFile<SerializableDictionary<Guid, PyxisData>>(dataPath + pyxisDataDictionary);
+        PyxisDataDictionary = Serializer.DeSerializeObjectFromFile<SerializableDictionary<Guid, PyxisData>>(dataPath + pyxisDataDictionaryName);
       }
       catch { }
       // If the saved default device no longer exists but other setups do, one of them becomes the
@@ -259,7 +259,7 @@ namespace PyxisServer
                     if (newResult == DialogResult.OK)
                     {
                       PyxisDataDictionary = newInstance.PyxisDataDictionary;
-                      Serializer.SerializeObject(PyxisDataDictionary, dataPath + pyxisDataDictionary);
+                      Serializer.SerializeObject(PyxisDataDictionary, dataPath + pyxisDataDictionaryName);
                       foreach (KeyValuePair<ClientIdentity, ClientGuids> item in ConnectionDictionary)
                       {
                         if (item.Value.ClientId == commMessage.DriverID)
@@ -298,7 +298,7 @@ namespace PyxisServer
                 // The setup returned by the dialog replaces the stored one, in memory and in the
                 // setup file.
                 PyxisDataDictionary.TryUpdate(commMessage.Command.PyxisID, PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).SetupDialog(), pd);
-                Serializer.SerializeObject(PyxisDataDictionary, dataPath + pyxisDataDictionary);
+                Serializer.SerializeObject(PyxisDataDictionary, dataPath + pyxisDataDictionaryName);
                 if(Reconnect) PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).Connected = true;
               }
               else
@@ -313,7 +313,7 @@ namespace PyxisServer
                     if (newResult == DialogResult.OK)
                     {
                       PyxisDataDictionary = newInstance.PyxisDataDictionary;
-                      Serializer.SerializeObject(PyxisDataDictionary, dataPath + pyxisDataDictionary);
+                      Serializer.SerializeObject(PyxisDataDictionary, dataPath + pyxisDataDictionaryName);
                       foreach (KeyValuePair<ClientIdentity, ClientGuids> item in ConnectionDictionary)
                       {
                         if (item.Value.ClientId == commMessage.DriverID)
@@ -361,7 +361,7 @@ namespace PyxisServer
                 try
                 {
                   // Payload[0] must be a boxed bool: true joins the device, false leaves it.
-                  if ((bool)((object[])commMessage.Command.Payload)[0]) //If request is from client to connect
+                  if ((bool)commMessage.Command.Payload[0]) //If request is from client to connect
                   {
                     // ConnectedClients records which client ids share the device. The hardware
                     // stays connected until the last of them leaves.
@@ -418,7 +418,7 @@ namespace PyxisServer
                 {
                   // Payload[0] must be a boxed float. Unboxing a double or int this way throws
                   // InvalidCastException, which is returned to the client as an Error reply.
-                  PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).Move((float)((object[])commMessage.Command.Payload)[0]);
+                  PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).Move((float)commMessage.Command.Payload[0]);
                   SendMessage(ci, commMessage.DriverID, commMessage.Command.PyxisID, commMessage.TransactionID, commMessage.Command.CommandStr, new object[] { "Move Started" });
                 }
                 catch (System.Exception possibleErrorEx)
@@ -450,7 +450,7 @@ namespace PyxisServer
                 try
                 {
                   // Same payload rule as Move: the target must arrive as a boxed float.
-                  PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).MoveAbsolute((float)((object[])commMessage.Command.Payload)[0]);
+                  PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).MoveAbsolute((float)commMessage.Command.Payload[0]);
                   SendMessage(ci, commMessage.DriverID, commMessage.Command.PyxisID, commMessage.TransactionID, commMessage.Command.CommandStr, new object[] { "Move Started" });
                 }
                 catch (System.Exception possibleErrorEx)
@@ -497,7 +497,7 @@ namespace PyxisServer
               {
                 try
                 {
-                  PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).Reverse = (bool)((object[])commMessage.Command.Payload)[0];
+                  PyxisInstanceDictionary.GetValue(commMessage.Command.PyxisID).Reverse = (bool)commMessage.Command.Payload[0];
                   SendMessage(ci, commMessage.DriverID, commMessage.Command.PyxisID, commMessage.TransactionID, commMessage.Command.CommandStr, new object[] { "Reverse Set" });
                 }
                 catch (System.Exception possibleErrorEx)
@@ -693,7 +693,7 @@ namespace PyxisServer
     private static void SetupConnection(ClientInfo ci, CommObj StartConnection)
     {
       CommObj returnComm = new CommObj();
-      ClientGuids Ids = GetDriverGUID((object[])StartConnection.Command.Payload);
+      ClientGuids Ids = GetDriverGUID(StartConnection.Command.Payload);
       returnComm.DriverID = Ids.ClientId;
       returnComm.Command.PyxisID = Ids.PyxisId;
       returnComm.TransactionID = 0;
@@ -701,7 +701,7 @@ namespace PyxisServer
       returnComm.TimeStamp = DateTime.Now;
       returnComm.Command.Payload = null;
       ci.Send(Serializer.SerializeObject<CommObj>(returnComm) + '\n');
-      ClientConnection = true; isRunning = true;
+      ClientHasConnected = true; isRunning = true;
     }
     private static void SendMessage(ClientInfo ci, Guid driverId, Guid pyxisId, uint transactionId, string command, object[] payload)
     {
